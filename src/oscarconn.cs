@@ -242,8 +242,8 @@ namespace oscar
         /// </summary>
         public void Close()
         {
-            // Throws if Connect never succeeded, as no thread or socket was created then.
-            handleThread.Abort();
+            // Throws if Connect was never called, as no socket was created then. Closing the
+            // socket also ends the handler thread, whose blocked Receive then fails.
             _sock.Close();
         }
 
