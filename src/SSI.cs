@@ -130,10 +130,7 @@ namespace oscar {
 
       for(int i = 0; i < o.Groups.Count; i++) {
         if(o.Groups[i].id == groupID) {
-          foreach(buddy b in o.Groups[i].buddies) {
-            if(b.id == buddyID) 
-              o.Groups.Remove(o.Groups[i]);
-          }
+          o.Groups[i].buddies.RemoveAll(b => b.id == buddyID);
         }
       }
 

@@ -19,7 +19,7 @@ namespace oscar.Protocol {
       tlv.AppByte(0x04);
       tlv.AppByte((byte)(status.Length + 0x04)); /*Status Bytes*/
       tlv.AppByte(0x00);
-      tlv.AppByte(0x2B);
+      tlv.AppByte((byte)status.Length);
       tlv.AppString(status);
       tlv.App32(0x00000009);
       tlv.App16(0x0000);
