@@ -36,7 +36,7 @@ namespace OscarServer
 
     public class Room
     {
-        public string Name, Cookie;
+        public string Name;
         public List<Client> Occupants = new List<Client>();
     }
 
@@ -531,7 +531,7 @@ namespace OscarServer
             string cookie = exchange + "-" + name;
             lock (_sync)
                 if (!_rooms.ContainsKey(cookie))
-                    _rooms[cookie] = new Room { Name = name, Cookie = cookie };
+                    _rooms[cookie] = new Room { Name = name };
             Writer info = new Writer().U16(exchange).U8(cookie.Length).Str(cookie).U16(instance).U8(detail);
             c.SendSnac(0x0D, 9, new Writer().Tlv(4, info.ToArray()));
         }
