@@ -192,7 +192,7 @@ namespace oscar {
         }
 
         for(int i = 0; i < s.Length; i++) {
-          byte b = Convert.ToByte(s[i]);
+          byte b = s[i] > 0xFF ? (byte)'?' : Convert.ToByte(s[i]);
           n[offset + i] = b;
         }
 

@@ -124,7 +124,7 @@ namespace oscar
         /// <param name="e">Event to add</param>
         public void AddEvent(Event e)
         {
-            eventQ.Enqueue(e);
+            lock (eventQ) eventQ.Enqueue(e);
         }
 
         /// <summary>
@@ -134,6 +134,7 @@ namespace oscar
         public Event NextEvent()
         {
             // Returns null on an empty queue rather than throwing.
+            lock (eventQ)
             if (eventQ.Count() == 0)
             {
                 return null;
@@ -280,7 +281,7 @@ namespace oscar
         {
             List<oscar.Protocol.LoginFactory.service> services = new List<Protocol.LoginFactory.service>();
 
-            for (int i = 0; i < _chatList.Count(); i++)
+            for (int i = _chatList.Count() - 1; i >= 0; i--)
             {
                 if (_chatList[i] != null)
                 {
@@ -323,7 +324,7 @@ namespace oscar
             FLAP authkeyreq = LoginFactory.MakeAuthKeyReq(screenname, _conn[0].Sequence, _conn[0].ReqID);
             _conn[0].SendFLAP(authkeyreq);
 
-            while (_login_seq == 0) System.Threading.Thread.Sleep(10);
+            while (System.Threading.Volatile.Read(ref _login_seq) == 0) System.Threading.Thread.Sleep(10);
             if (_login_seq < 0) return false;
        
             return true;

@@ -223,6 +223,7 @@ namespace oscar
             }
             catch
             {
+                _sock?.Close();
                 return false;
             }
 
@@ -309,9 +310,10 @@ namespace oscar
             
             try
             {
-                // A header split across reads gives fewer than 6 bytes and is treated as a
-                // disconnect.
-                int retRcv = _sock.Receive(buffer);
+                // A header split across reads is read on until all 6 bytes are in.
+                int retRcv = 0, got;
+                while (retRcv < 6 && (got = _sock.Receive(buffer, retRcv, 6 - retRcv, SocketFlags.None)) > 0)
+                    retRcv += got;
 
                 /**
                  * Make sure we actually received a full header
@@ -332,9 +334,8 @@ namespace oscar
                 }
 
                 flap.Channel = buffer[1];
-                // The sequence is read in host byte order, unlike the length, which is decoded
-                // big-endian.
-                flap.Sequence = BitConverter.ToUInt16(buffer, 2);
+                // The sequence is decoded big-endian, like the length.
+                flap.Sequence = (ushort)((buffer[2] << 8) | (buffer[3]));
 
                 /**
                  * Get the length of the body AFTER the header

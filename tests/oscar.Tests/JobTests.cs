@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using oscar;
@@ -115,10 +117,10 @@ namespace oscar.Tests
             Assert.Equal("ima", got.sn);
             Assert.Equal("hi there", got.msg);
 
-            IM.SendIM("ima", "back", b.MainBos.Sequence, b.MainBos.ReqID, b.MainBos);
+            IM.SendIM("ima", "back 5€", b.MainBos.Sequence, b.MainBos.ReqID, b.MainBos);
             got = WaitFor<IMMsgEvent>(a, e => true);
             Assert.Equal("imb", got.sn);
-            Assert.Equal("back", got.msg);
+            Assert.Equal("back 5?", got.msg);
         }
 
         [Fact]
@@ -130,6 +132,32 @@ namespace oscar.Tests
 
             b.CloseAllConns();
             WaitFor<BuddyOfflineEvent>(a, e => e.Screenname == "prb");
+        }
+
+        [Fact]
+        public void FlapHeaderSplitAcrossReadsIsStillHandled()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Oscar o = new Oscar();
+            ushort port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+            Assert.NotNull(o.NewConnect("127.0.0.1", port, LoginFactory.DefaultServices()));
+            using Socket server = listener.AcceptSocket();
+
+            SNAC s = new SNAC { Service = 0x03, Subtype = 0x0B };
+            s.AppByte(3);
+            s.AppString("amy");
+            s.App32(0);
+            FLAP f = new FLAP { Channel = 2 };
+            f.AppendSNAC(s);
+            byte[] bytes = f.GetFullFLAP();
+            server.Send(bytes, 0, 3, SocketFlags.None);
+            Thread.Sleep(100);
+            server.Send(bytes, 3, bytes.Length - 3, SocketFlags.None);
+
+            WaitFor<BuddyOnlineEvent>(o, e => e.Screenname == "amy");
+            o.CloseAllConns();
+            listener.Stop();
         }
 
         [Fact]
