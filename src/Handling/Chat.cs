@@ -15,9 +15,9 @@ namespace oscar.Handling {
                    break;
         case 0x06: ChatMessage(_conn, s);
                    break;
-        case 0x30: string haha = s.GetString(0, s.Length);
-                   Int32 id = haha.LastIndexOf(Convert.ToChar(".")) +1;
-         _conn.Owner.ChatList.Last().Roomname = s.GetString(id, s.Length);
+        case 0x30: string info = s.GetString(0, s.Length);
+                   int nameStart = info.LastIndexOf('.') +1;
+         _conn.Owner.ChatList.Last().Roomname = s.GetString(nameStart, s.Length);
                    break;
         default: break;
       }
@@ -89,11 +89,11 @@ namespace oscar.Handling {
     public static void ChatMessage(Conn _conn, SNAC s) {
 
       string t = "";
-      SNAC f = new SNAC();
+      SNAC s_temp = new SNAC();
       t = s.GetString(10,s.Length);
-      f.AppString(t);
-      f.Flags = 0;
-      List<TLV> tlv_data = f.GetTLVs();
+      s_temp.AppString(t);
+      s_temp.Flags = 0;
+      List<TLV> tlv_data = s_temp.GetTLVs();
       string sn = "";
 
       foreach(TLV ts in tlv_data) {
@@ -109,15 +109,15 @@ namespace oscar.Handling {
 
                      foreach(TLV msg in msg_data) {
                        switch(msg.Type) {
-                         case 0x01: ChatMsgEvent g = new ChatMsgEvent();
-                                    g.sn = sn;
-                                    g.msg = oscar.Helper.StripHTML(msg.GetString(0, msg.Length));
+                         case 0x01: ChatMsgEvent e = new ChatMsgEvent();
+                                    e.sn = sn;
+                                    e.msg = oscar.Helper.StripHTML(msg.GetString(0, msg.Length));
                                     for(int i = 0; i < _conn.Owner.ChatList.Count(); i++) {
                                       if(_conn.id == _conn.Owner.ChatList[i].id) {
-                                        g.room = _conn.Owner.ChatList[i].Roomname;
+                                        e.room = _conn.Owner.ChatList[i].Roomname;
                                       }
                                     }
-                                    _conn.Owner.AddEvent(g);
+                                    _conn.Owner.AddEvent(e);
                                     break;
                        }
                      }

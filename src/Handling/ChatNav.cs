@@ -15,28 +15,28 @@ namespace oscar.Handling {
       System.Collections.Generic.List<TLV> tlvs = s.GetTLVs();
 
       ushort exchange;
-      byte roomNameLen;
-      string roomName;
+      byte cookieLen;
+      string cookie;
       ushort instance;
-      byte maxConcurChats;
+      byte detailLevel;
       
       foreach(TLV t in tlvs) {
         switch(t.Type) {
           case 0x0004: 
-             roomName = "";
+             cookie = "";
              exchange = t.Get16(0);
-             roomNameLen = t.GetByte(2);
-             for(int i = 3; i < roomNameLen+3; i++) {
-               roomName += Convert.ToChar(t.GetByte(i));
+             cookieLen = t.GetByte(2);
+             for(int i = 3; i < cookieLen+3; i++) {
+               cookie += Convert.ToChar(t.GetByte(i));
              }
 
-             instance = t.Get16(3 + roomNameLen);
-             maxConcurChats = t.GetByte(5 + roomNameLen);
+             instance = t.Get16(3 + cookieLen);
+             detailLevel = t.GetByte(5 + cookieLen);
 
-             System.Console.WriteLine("{0} {1:x2} {2:x2}", roomName, instance, maxConcurChats);
+             System.Console.WriteLine("{0} {1:x2} {2:x2}", cookie, instance, detailLevel);
 
              Conn c = _conn.Owner.MainBos;
-             FLAP chatServiceReq = Protocol.ChatFactory.ChatServiceReq(c.Sequence, c.ReqID, exchange, roomName);
+             FLAP chatServiceReq = Protocol.ChatFactory.ChatServiceReq(c.Sequence, c.ReqID, exchange, cookie);
 
              c.SendFLAP(chatServiceReq);
 

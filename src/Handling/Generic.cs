@@ -40,9 +40,9 @@ namespace oscar.Handling {
       Protocol.LoginFactory.service v;
 
       //chat-related
-      string id = "";
-      bool chatRecv = false;
-      bool chatInvite = false;
+      string cookie = "";
+      bool chatNav = false;
+      bool chatRoom = false;
 
       //for the second service
       v._service = 0x0000;
@@ -52,10 +52,10 @@ namespace oscar.Handling {
       foreach(TLV t in tlvs) {
         switch(t.Type) {
           case 0x0D:  if(t.Get16(0) == 0x0D)
-                        chatRecv = true;
+                        chatNav = true;
 
                       if(t.Get16(0) == 0x0E)
-                        chatInvite = true;
+                        chatRoom = true;
 
                       v._service = t.Get16(0);
                       v._dllver = 0x00000001;
@@ -77,12 +77,12 @@ namespace oscar.Handling {
                       break;
 
           case 0x06: /* BOS'ES SERVER COOKIE */
-                    id = t.GetString(0, t.Length);
+                    cookie = t.GetString(0, t.Length);
                       break;
         }
       }
 
-      if(id == "" || loc == "" || port == 0)
+      if(cookie == "" || loc == "" || port == 0)
         return;
 
       services.Add(v);
@@ -92,19 +92,19 @@ namespace oscar.Handling {
       services.Add(v);
 
       //connect to the new server, send them our cookie
-      if(!chatInvite) {
+      if(!chatRoom) {
         Conn bos = _conn.Owner.NewConnect(loc, port, services);
 
-        if(chatRecv) {
+        if(chatNav) {
           _conn.Owner.Chat = bos;
         }
         
-        FLAP f = oscar.Protocol.LoginFactory.MakeNewConn(id);
+        FLAP f = oscar.Protocol.LoginFactory.MakeNewConn(cookie);
         bos.SendFLAP(f);
       } else {
-        ChatConn c = _conn.Owner.NewChatConn(loc, id);
+        ChatConn c = _conn.Owner.NewChatConn(loc, cookie);
 
-        FLAP f = oscar.Protocol.LoginFactory.MakeNewConn(id);
+        FLAP f = oscar.Protocol.LoginFactory.MakeNewConn(cookie);
         c.SendFLAP(f);
       }
     }

@@ -59,9 +59,9 @@ namespace oscar.Protocol
             TLV typetlv = new TLV();
             TLV langtlv = new TLV();
 
-            String str = "create";
-            byte strlen = 1;
-            byte typelen = 3;
+            String cookie = "create";
+            byte detailLevel = 1;
+            byte tlvCount = 3;
 
             flap.Channel = 2;
             flap.Sequence = seq;
@@ -70,14 +70,14 @@ namespace oscar.Protocol
             snac.Flags = 0;
             snac.ReqID = req_id;
             snac.App16(exchange);
-            snac.AppByte((byte)str.Length);
-            snac.AppString(str);
+            snac.AppByte((byte)cookie.Length);
+            snac.AppString(cookie);
             // 0xFFFF is the instance, followed by detail level 1 and a TLV count of 3, matching
             // the three TLVs appended.
             snac.App16(0xffff);
-            snac.AppByte(strlen);
+            snac.AppByte(detailLevel);
             snac.AppByte(0);
-            snac.AppByte(typelen);
+            snac.AppByte(tlvCount);
             roomtlv.Type = 0xd3;
             roomtlv.AppString(room);
             typetlv.Type = 0xd6;
