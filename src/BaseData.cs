@@ -34,9 +34,7 @@ namespace oscar {
     public uint Get32(int offset) {
       try {
         //note: this might be little endian, whereas the rest are big endian
-        uint retval = 0x00;
-
-        retval = BitConverter.ToUInt32(_data, offset);
+        uint retval = BitConverter.ToUInt32(_data, offset);
 
         return retval;
       } catch(Exception e) {
@@ -125,7 +123,7 @@ namespace oscar {
 
     public void Set16(ushort s, int offset) {
       byte[] n = new byte[_len + 2];
-      byte[] m = new byte[2];
+      byte[] m;
 
       try
       { 
@@ -153,7 +151,7 @@ namespace oscar {
 
     public void Set32(uint s, int offset) {
       byte[] n = new byte[_len + 4];
-      byte[] m = new byte[4];
+      byte[] m;
 
       try
       { 

@@ -45,7 +45,7 @@ namespace oscar {
 
     public byte[] GetFullFLAP() {
       byte[] ret = new byte[_len + 0x01 + 0x01 + 0x02 + 0x02];
-      byte[] seq = new byte[2];
+      byte[] seq;
 
       ret[0] = _id;
       ret[1] = _channel;

@@ -141,9 +141,7 @@ namespace oscar
             }
             else
             {
-                Event e = eventQ.First();
-                eventQ.Dequeue();
-                return e;
+                return eventQ.Dequeue();
             }
         }
 
@@ -319,7 +317,6 @@ namespace oscar
             _screenname = screenname;
             _password = password;
             _conn[0].SendFLAP(newconn);
-            newconn = null;
             
             FLAP authkeyreq = LoginFactory.MakeAuthKeyReq(screenname, _conn[0].Sequence, _conn[0].ReqID);
             _conn[0].SendFLAP(authkeyreq);

@@ -49,8 +49,8 @@ namespace oscar {
 
     public byte[] GetFullSNAC() {
       byte[] RetVal = new byte[_len + 0x02 + 0x02 + 0x02 + 0x04];
-      byte[] snac_part = new byte[2];
-      byte[] id_part = new byte[4];
+      byte[] snac_part;
+      byte[] id_part;
 
       snac_part = BitConverter.GetBytes(_service);
       RetVal[0x00] = snac_part[1];

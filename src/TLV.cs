@@ -24,8 +24,7 @@ namespace oscar
             // Type and length are written big-endian, the reverse of BitConverter on little-endian
             // hosts; e.g. type 0x0025 becomes 00 25.
             byte[] full = new byte[_len + 2 + 2];
-            byte[] header = new byte[2];
-            header = BitConverter.GetBytes(_type);
+            byte[] header = BitConverter.GetBytes(_type);
             full[0] = header[1];
             full[1] = header[0];
 

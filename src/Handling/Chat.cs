@@ -88,10 +88,8 @@ namespace oscar.Handling {
 
     public static void ChatMessage(Conn _conn, SNAC s) {
 
-      string t = "";
       SNAC s_temp = new SNAC();
-      t = s.GetString(10,s.Length);
-      s_temp.AppString(t);
+      s_temp.AppString(s.GetString(10,s.Length));
       s_temp.Flags = 0;
       List<TLV> tlv_data = s_temp.GetTLVs();
       string sn = "";

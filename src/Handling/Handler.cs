@@ -24,13 +24,11 @@ namespace oscar.Handling
             // Runs on the connection's own thread until the socket closes or a read fails.
             while (_conn.GetConnected())
             {
-                FLAP flap;
-                flap = _conn.recvFLAP();
+                FLAP flap = _conn.recvFLAP();
                 if (flap != null)
                     HandleFLAP(flap);
                 else
                     return;
-                flap = null;
             }
         }
 
@@ -153,7 +151,6 @@ namespace oscar.Handling
                             // Start offset 3 skips a version byte and the 16-bit item count; flags
                             // mark an extra 8 bytes ahead of them.
                             int currLen = 3; // used to determine where we are in the SNAC, being 0+seshid+len
-                            byte subq = 0;
 
                             /**
                              * Determine whether there are 8 bytes of session ID or not
@@ -162,13 +159,6 @@ namespace oscar.Handling
                                 currLen += 8;
 
                             int lenFrame = currLen;
-
-                            ushort snaclen = 0;
-                            if (currLen + 3 <= s.Length)
-                            {
-                                subq = s.GetByte(currLen);
-                                snaclen = s.Get16(currLen + 1);
-                            }
 
                             // Each item is a name length and name, then group ID, item ID, type
                             // and extra length, 10 bytes plus name plus extra.
@@ -252,8 +242,6 @@ namespace oscar.Handling
                     }
                     break;
             }
-            s = null;
-            data = null;
         }
     }
 }

@@ -9,8 +9,6 @@ namespace oscar.Handling {
 
       int subpos = 10 + s.GetByte(10) + 3;
 
-      ushort msgoff = s.Get16(subpos);
-      
       string raw = s.GetString(subpos + 2, 65535);
 
       s_temp.Flags = s.Flags;

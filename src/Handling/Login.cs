@@ -255,7 +255,6 @@ namespace oscar.Handling {
             break;
 
           case 0x08: /*error code -- Incorrect password/SN */
-            int errorcode = t.Get16(0);
             _conn.Owner.login_seq = -1;
             _conn.Close();
             break;

@@ -37,7 +37,6 @@ namespace oscar.Protocol
             snac.AppendTLV(cookietlv);
             flap.AppendSNAC(snac);
 
-            snac = null;
             return flap;
         }
 
@@ -88,7 +87,6 @@ namespace oscar.Protocol
             snac.AppendTLV(typetlv);
             snac.AppendTLV(langtlv);
             flap.AppendSNAC(snac);
-            snac = null;
 
             return flap;
         }

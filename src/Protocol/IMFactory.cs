@@ -58,9 +58,6 @@ namespace oscar.Protocol
             snac.AppendTLV(secTLV);
             flap.AppendSNAC(snac);
 
-            snac = null;
-            secTLV = null;
-
             return flap;
         }
     }

@@ -150,7 +150,6 @@ namespace oscar.Protocol
             }
 
             flap.AppendSNAC(snac);
-            snac = null;
 
             return flap;
         }
@@ -178,7 +177,6 @@ namespace oscar.Protocol
             snac.App16(service);
 
             flap.AppendSNAC(snac);
-            snac = null;
 
             return flap;
         }
@@ -405,7 +403,6 @@ namespace oscar.Protocol
             }
 
             flap.AppendSNAC(snac);
-            snac = null;
 
             return flap;
         }
