@@ -179,7 +179,7 @@ namespace oscar
             try
             {
                 // Takes the first resolved address; resolution failure returns null.
-                IPAddress addr = (Dns.GetHostAddresses(hostname))[0];
+                IPAddress addr = Dns.GetHostAddresses(hostname)[0];
                 return addr.ToString();
             }
             catch

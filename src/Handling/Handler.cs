@@ -187,8 +187,8 @@ namespace oscar.Handling
                                             NewGroupEvent ngEvent = new NewGroupEvent();
 
                                             group g = new group();
-                                            g.id = (groupID);
-                                            g.name = (sn);
+                                            g.id = groupID;
+                                            g.name = sn;
                                             ngEvent.Name = sn;
                                             ngEvent.GroupID = groupID;
 

@@ -218,7 +218,7 @@ namespace oscar.Handling {
       FLAP f;
 
       //get the message
-      int authKeyLen = Convert.ToUInt16(s.GetByte(1));
+      int authKeyLen = s.GetByte(1);
       string authKey = s.GetString(2, authKeyLen);
       
       System.Console.WriteLine("MD5 Auth Challenge: {0}", authKey);

@@ -197,7 +197,7 @@ namespace oscar.Protocol
             flap.Sequence = 1;
             flap.App32(1);
 
-            tlv.Type = (ushort)6;
+            tlv.Type = 6;
             tlv.AppString(authCookie);
             flap.AppendTLV(tlv);
 
