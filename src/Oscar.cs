@@ -277,7 +277,7 @@ namespace oscar
         /// <returns></returns>
         public ChatConn NewChatConn(String server, String cookie)
         {
-            List<oscar.Protocol.LoginFactory.service> services = new List<Protocol.LoginFactory.service>();
+            List<oscar.Protocol.LoginFactory.service> services = LoginFactory.ChatService();
 
             for (int i = _chatList.Count() - 1; i >= 0; i--)
             {
@@ -287,13 +287,6 @@ namespace oscar
                         _chatList.Remove(_chatList[i]);
                 }
             }
-
-            oscar.Protocol.LoginFactory.service s;
-            // A chat connection offers only the chat family 0x0E.
-            s._service = 0x0e;
-            s._dllver = 1;
-            s._version = 1;
-            services.Add(s);
 
             ChatConn chat = new ChatConn(this, services);
             // Chat servers are reached on port 5190.

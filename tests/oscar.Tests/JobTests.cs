@@ -42,7 +42,7 @@ namespace oscar.Tests
 
         static bool Login(Oscar o, string name, string password)
         {
-            Assert.NotNull(o.NewConnect("127.0.0.1", 5190, LoginFactory.DefaultServices()));
+            Assert.NotNull(o.NewConnect("127.0.0.1", Server.Port, LoginFactory.DefaultServices()));
             Task<bool> login = Task.Run(() => o.Login(name, password));
             Assert.True(login.Wait(10000), "Login did not return");
             return login.Result;
