@@ -14,21 +14,13 @@ namespace oscar {
 
       try
       {
-      ushort service = (ushort)((_data[0]<<8) | _data[1]);
-      s.Service = service;
-
-      service = (ushort)((_data[2]<<8) | _data[3]);
-      s.Subtype = service;
-
-      service = (ushort)((_data[4]<<8) | _data[5]);
-      s.Flags = service;
-
-      uint l_service = 0x0000;
-      l_service = ((uint)_data[6] << 24) +
-                  ((uint)_data[7] << 16) +
-                  ((uint)_data[8] << 8) +
-                  ((uint)_data[9]);
-      s.ReqID = l_service;
+      s.Service = (ushort)((_data[0]<<8) | _data[1]);
+      s.Subtype = (ushort)((_data[2]<<8) | _data[3]);
+      s.Flags = (ushort)((_data[4]<<8) | _data[5]);
+      s.ReqID = ((uint)_data[6] << 24) +
+                ((uint)_data[7] << 16) +
+                ((uint)_data[8] << 8) +
+                ((uint)_data[9]);
 
       for(int i = 10; i < _len; i++) {
         s.AppByte(_data[i]);
